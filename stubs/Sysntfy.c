@@ -22,7 +22,7 @@
 #define RPC_S_OK 0
 #define RPC_S_NO_CALL_ACTIVE 1725
 
-/* The notification callbacks take a context and a pointer to their parameter block. */
+/* The notification callbacks take an argument the library does not use and their parameter block. */
 typedef uint32_t (*SN_CALL_BACK)(void *param1, void *params);
 
 /* The same layout as SYSNOTIFY_CALLBACKS in src/SysNotifyTypes.cs. */

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 
-using Obrotro.Wem.Native.SysNotify.Logging;
 using Xunit;
 
 namespace Obrotro.Wem.Native.SysNotify.Tests
@@ -32,7 +31,7 @@ namespace Obrotro.Wem.Native.SysNotify.Tests
         /// <summary>
         /// Every message logged, in order; the stand-in's thread adds to it too.
         /// </summary>
-        private readonly List<KeyValuePair<LogLevel, string>> log = new List<KeyValuePair<LogLevel, string>>();
+        private readonly List<string> log = new List<string>();
 
         /// <summary>
         /// Collects the log of each test from its start.
@@ -43,7 +42,7 @@ namespace Obrotro.Wem.Native.SysNotify.Tests
             {
                 lock (log)
                 {
-                    log.Add(new KeyValuePair<LogLevel, string>(level, message));
+                    log.Add(message);
                 }
             };
         }
@@ -64,7 +63,7 @@ namespace Obrotro.Wem.Native.SysNotify.Tests
         {
             lock (log)
             {
-                return log.Select(entry => entry.Value).ToList();
+                return log.ToList();
             }
         }
 
