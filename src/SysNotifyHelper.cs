@@ -55,7 +55,7 @@ namespace Obrotro.Wem.Native.SysNotify
         /// <param name="reserved">Reserved for future use. Must be set to 0.</param>
         /// <param name="context">A pointer to a context. This value is returned in all callback functions.</param>
         /// <returns>ERROR_SUCCESS when the function returns successfully; otherwise returns a Windows Error Code.</returns>
-        [DllImport("Sysntfy.dll", ExactSpelling = true, CharSet = CharSet.Ansi, CallingConvention = CallingConvention.StdCall)]
+        [DllImport("Sysntfy.dll", ExactSpelling = true, CharSet = CharSet.Unicode, CallingConvention = CallingConvention.StdCall)]
         private static extern Int32 SysNotifyStartServer(string service, UIntPtr size, ref SYSNOTIFY_CALLBACKS callbacks, int reserved, ref UIntPtr context);
 
         /// <summary>

@@ -9,6 +9,7 @@
  * Stubs.targets builds it into libSysntfy.so, with libRpcrt4.so a link to the same library.
  */
 #include <fcntl.h>
+#include <iconv.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -106,7 +107,8 @@ static void *serve(void *arg)
     return NULL;
 }
 
-int32_t SysNotifyStartServer(const char *service, size_t size, const SYSNOTIFY_CALLBACKS *callbacks,
+/* The service name comes as a null-terminated UTF-16 string, as on Windows. */
+int32_t SysNotifyStartServer(const uint16_t *service, size_t size, const SYSNOTIFY_CALLBACKS *callbacks,
                              int32_t reserved, uintptr_t *context)
 {
     if (size != sizeof(SYSNOTIFY_CALLBACKS) || callbacks->nVersion != 1 || reserved != 0)
@@ -115,7 +117,20 @@ int32_t SysNotifyStartServer(const char *service, size_t size, const SYSNOTIFY_C
     }
     SERVER *server = calloc(1, sizeof *server);
     server->callbacks = *callbacks;
-    snprintf(server->path, sizeof server->path, "/tmp/Sysntfy.%s", service);
+    /* The pipe's path holds the name in UTF-8. */
+    size_t units = 0;
+    while (service[units] != 0)
+    {
+        units++;
+    }
+    char name[2048] = "";
+    char *in = (char *)service, *out = name;
+    size_t in_left = units * 2, out_left = sizeof name - 1;
+    iconv_t utf16_to_utf8 = iconv_open("UTF-8", "UTF-16LE");
+    iconv(utf16_to_utf8, &in, &in_left, &out, &out_left);
+    iconv_close(utf16_to_utf8);
+    *out = 0;
+    snprintf(server->path, sizeof server->path, "/tmp/Sysntfy.%s", name);
     /* A pipe left by a run that never stopped is replaced. */
     unlink(server->path);
     /* Opened for reading and writing, so the pipe stays open between writers. */

@@ -77,6 +77,8 @@ namespace Obrotro.Wem.Native.SysNotify.Tests
 
             Assert.True(SysNotifyHelper.Started);
             Assert.Equal(new[] { "Started user logon notification processing." }, Messages());
+            // The stand-in reads the name as Unicode, as Sysntfy.dll does, so the pipe is found
+            // under it only if Register sends it so.
             Assert.True(File.Exists(PipeOf(Service)));
 
             // While started, another name is ignored.
