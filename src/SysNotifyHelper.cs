@@ -31,7 +31,7 @@ namespace Obrotro.Wem.Native.SysNotify
         /// notification processing. A return value of 0 indicates success, while a value greater than 0
         /// indicates failure.
         /// </summary>
-        [UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.StdCall)]
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         private delegate UInt32 LogonCallback(IntPtr param1, IntPtr pLogonParam);
 
         /// <summary>
@@ -41,7 +41,7 @@ namespace Obrotro.Wem.Native.SysNotify
         /// notification processing. A return value of 0 indicates success, while a value greater than 0
         /// indicates failure.
         /// </summary>
-        [UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.StdCall)]
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         private delegate UInt32 LogoffCallback(IntPtr param1, IntPtr pLogoffParam);
 
         /// <summary>
